@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Web.Script.Serialization;
+using Microsoft.Management.Deployment;
+using Bravidor.UpdateManager.Security;
+public static class Program
+{
+    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2000000 };
+    public class Package { public string Id { get; set; } public string Name { get; set; } public string Installed { get; set; } public string Available { get; set; } public string Source { get; set; } }
+    public class Candidate { public Package Package { get; set; } public string InstalledScope { get; set; } public string CatalogId { get; set; } public string CatalogArgument { get; set; } public string CatalogType { get; set; } public bool PinAwareTarget { get; set; } public string Channel { get; set; } }
+    private class Found { public Candidate Value; public CatalogPackage Package; public PackageVersionId Version; }
+    public class Policy { public int Schema { get; set; } public bool Enabled { get; set; } public bool AcceptAgreements { get; set; } public bool AutomaticUpdates { get; set; } public bool IdentityScopeAcknowledged { get; set; } public string[] ExcludedIds { get; set; } }
+    [MTAThread]
+    public static int Main(string[] args)
+    {
+        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
+        try
+        {
+            if (args.Length < 1 || args.Length > 2 || (args[0] != "--scan" && args[0] != "--upgrade" && args[0] != "--probe")) throw new InvalidOperationException("Choose exactly one supported device action.");
+            bool consent = args.Length == 2 && args[1] == "--accept-agreements";
+            if (args.Length == 2 && !consent) throw new InvalidOperationException("Unknown device option.");
+            bool install = args[0] == "--upgrade";
+            if (install)
+            {
+                // All install checks run before the WinGet library is loaded, so a run that fails
+                // them never starts an install.
+                if (!DeviceSecurity.IsSystem) throw new InvalidOperationException("Device installation runs only as SYSTEM through the reviewed startup task.");
+                DeviceSecurity.ValidateInstall(Path.Combine(DeviceSecurity.InstallRoot, "Bravidor.UpdateManager.exe"));
+                DeviceSecurity.ValidateData();
+                // The upgrade passes --accept-agreements explicitly, and the same flag also
+                // accepts the source agreements in Scan.
+                if (!consent) throw new InvalidOperationException("Device agreement consent missing.");
+            }
+            Native.Initialize();
+            var manager = Native.Create<PackageManager>("PackageManager");
+            if (args[0] == "--probe")
+            {
+                Console.WriteLine(Json.Serialize(new { available = true, version = manager.Version }));
+                return 0;
+            }
+            var found = Scan(manager, consent);
+            if (!install)
+            {
+                Console.WriteLine(Json.Serialize(found.Select(p => p.Value).ToArray()));
+                return 0;
+            }
+            var input = Console.In.ReadToEnd();
+            // Only checked after the whole input has been read; a request over 16384 characters is
+            // rejected before deserialization.
+            if (input.Length > 16384) throw new InvalidDataException("Device request too large.");
+            var requested = Json.Deserialize<Candidate>(input);
+            var policy = Json.Deserialize<Policy>(File.ReadAllText(Path.Combine(DeviceSecurity.DataRoot, "device-policy.json")));
+            // The policy must opt in through every flag and have schema 1; a missing ExcludedIds
+            // is treated as empty, and a matching excluded id is rejected regardless of case.
+            if (policy == null || policy.Schema != 1 || !policy.Enabled || !policy.AutomaticUpdates || !policy.AcceptAgreements || !policy.IdentityScopeAcknowledged || (policy.ExcludedIds ?? new string[0]).Contains(requested.Package.Id, StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("Protected device policy does not authorize this package.");
+            if (!File.Exists(Path.Combine(DeviceSecurity.DataRoot, "active.json"))) throw new InvalidOperationException("Device recovery journal missing.");
+            // Compares serialized JSON rather than fields, so every Candidate property must match
+            // the fresh scan exactly, including versions and catalog identity; a stale request
+            // whose versions have since moved fails here.
+            var matches = found.Where(p => Json.Serialize(p.Value) == Json.Serialize(requested)).ToArray();
+            if (matches.Length != 1) throw new InvalidOperationException("Exact reviewed device package is no longer eligible.");
+            var target = matches[0]; var options = Options(target.Version);
+            var operation = manager.UpgradePackageAsync(target.Package, options);
+            while (operation.Status == Windows.Foundation.AsyncStatus.Started) System.Threading.Thread.Sleep(200);
+            var result = operation.GetResults();
+            // rebootTriggered is always false because nothing here restarts the machine.
+            Console.WriteLine(Json.Serialize(new { status = result.Status.ToString(), extendedErrorCode = result.ExtendedErrorCode == null ? 0 : result.ExtendedErrorCode.HResult, installerErrorCode = result.InstallerErrorCode, rebootRequired = result.RebootRequired, rebootTriggered = false, detail = string.Empty }));
+            return 0;
+        }
+        catch (Exception error)
+        {
+            // Only the type, HRESULT and message go to stderr, and the exit code is 1, so stdout
+            // carries JSON only on success.
+            Console.Error.WriteLine(error.GetType().Name + " 0x" + error.HResult.ToString("X8") + ": " + error.Message);
+            return 1;
+        }
+    }
+    /// <summary>
+    /// Also used during the scan to choose the applicable installer, so the installer found there
+    /// uses the same system scope and silent settings as the later upgrade.
+    /// </summary>
+    private static InstallOptions Options(PackageVersionId version)
+    { var o = Native.Create<InstallOptions>("InstallOptions"); o.put_PackageVersionId(version); o.put_PackageInstallScope(PackageInstallScope.System); o.put_PackageInstallMode(PackageInstallMode.Silent); o.put_AcceptPackageAgreements(true); o.put_AllowHashMismatch(false); o.put_Force(false); o.put_AllowUpgradeToUnknownVersion(false); o.put_BypassIsStoreClientBlockedPolicyCheck(false); o.put_SkipDependencies(false); return o; }
+    private static List<Found> Scan(PackageManager manager, bool consent)
+    {
+        var source = manager.GetPackageCatalogByName("winget");
+        // The catalog's name, id, argument and type are all pinned, so a source re-registered
+        // under the name "winget" but pointing elsewhere stops the scan instead of being used.
+        if (source == null || source.Info.Name != "winget" || source.Info.Id != "Microsoft.Winget.Source_8wekyb3d8bbwe" || source.Info.Argument != "https://cdn.winget.microsoft.com/cache" || source.Info.Type != "Microsoft.PreIndexed.Package") throw new InvalidDataException("Official WinGet source identity did not match.");
+        source.put_AcceptSourceAgreements(consent);
+        var createOptions = Native.Create<CreateCompositePackageCatalogOptions>("CreateCompositePackageCatalogOptions");
+        createOptions.Catalogs.Add(source); createOptions.put_CompositeSearchBehavior(CompositeSearchBehavior.LocalCatalogs); createOptions.put_InstalledScope(PackageInstallScope.System);
+        var composite = manager.CreateCompositePackageCatalog(createOptions);
+        var connected = composite.Connect(); if (connected.Status != ConnectResultStatus.Ok) throw new InvalidOperationException("Device catalog connection failed: " + connected.Status);
+        var options = Native.Create<FindPackagesOptions>("FindPackagesOptions");
+        var selector = Native.Create<PackageMatchFilter>("PackageMatchFilter");
+        // An empty value with contains-matching matches every installed package; ResultLimit 0
+        // below means no limit.
+        selector.put_Field(PackageMatchField.CatalogDefault); selector.put_Value(""); selector.put_Option(PackageFieldMatchOption.ContainsCaseInsensitive);
+        options.Selectors.Add(selector); options.put_ResultLimit(0);
+        var result = connected.PackageCatalog.FindPackages(options);
+        // Throws rather than returning a partial list when the result was truncated, so a scan
+        // never silently omits packages.
+        if (result.Status != FindPackagesResultStatus.Ok || result.WasLimitExceeded) throw new InvalidOperationException("Device inventory is incomplete.");
+        var found = new List<Found>();
+        foreach (var match in result.Matches)
+        {
+            var package = match.CatalogPackage;
+            var installed = package.InstalledVersion;
+            // Skips packages that are not installed for the whole machine, have no update, or have
+            // an empty or "Unknown" installed version, since such versions cannot be compared.
+            if (installed == null || installed.GetMetadata(PackageVersionMetadataField.InstalledScope) != "System" || !package.IsUpdateAvailable || string.IsNullOrWhiteSpace(installed.Version) || installed.Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase)) continue;
+            var target = package.DefaultInstallVersion;
+            // Only strictly newer default versions on the empty (default) channel are kept.
+            if (target == null || target.CompareToVersion(installed.Version) != CompareResult.Greater || target.Channel != string.Empty) continue;
+            var chosen = target.PackageCatalog.Info;
+            // Throws rather than skipping, so one target from another catalog aborts the whole
+            // scan and no partial list is reported.
+            if (chosen.Id != source.Info.Id || chosen.Argument != source.Info.Argument || chosen.Type != source.Info.Type) throw new InvalidDataException("Target source changed.");
+            var versions = package.AvailableVersions.Where(v => v.Version == target.Version && v.Channel == target.Channel && v.PackageCatalogId == chosen.Id).ToArray();
+            if (versions.Length != 1) throw new InvalidDataException("Ambiguous exact target version.");
+            var selected = target.GetApplicableInstaller(Options(versions[0]));
+            // Skips packages whose chosen installer is not machine scope or refuses to run
+            // elevated, since the upgrade runs as SYSTEM.
+            if (selected == null || selected.Scope != PackageInstallerScope.System || selected.ElevationRequirement == ElevationRequirement.ElevationProhibited) continue;
+            found.Add(new Found { Package = package, Version = versions[0], Value = new Candidate { Package = new Package { Id = package.Id, Name = package.Name, Installed = installed.Version, Available = target.Version, Source = "winget" }, InstalledScope = "machine", CatalogId = chosen.Id, CatalogArgument = chosen.Argument, CatalogType = chosen.Type, PinAwareTarget = true, Channel = target.Channel } });
+        }
+        // Ids are compared case-insensitively, so two results differing only in case fail the
+        // whole scan rather than giving an ambiguous exact match later.
+        if (found.Select(p => p.Value.Package.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count() != found.Count) throw new InvalidDataException("Ambiguous machine package identity.");
+        return found;
+    }
+}
+internal static class Native
+{
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+    private delegate int GetFactory(IntPtr name, [MarshalAs(UnmanagedType.Interface)] out IActivationFactory activation);
+    private static GetFactory factory;
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern IntPtr LoadLibraryEx(string path, IntPtr file, uint flags);
+    [DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)] private static extern IntPtr GetProcAddress(IntPtr library, string name);
+    [DllImport("combase.dll", CharSet = CharSet.Unicode)] private static extern int WindowsCreateString(string value, int length, out IntPtr text);
+    [DllImport("combase.dll")] private static extern int WindowsDeleteString(IntPtr text);
+    [ComImport, Guid("00000035-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIInspectable)] private interface IActivationFactory { [return: MarshalAs(UnmanagedType.IInspectable)] object ActivateInstance(); }
+    public static void Initialize()
+    {
+        var module = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Microsoft.Management.Deployment.dll");
+        // The flags limit dependency resolution to the directory of the loaded module and the
+        // system folders, so the WinGet library and its imports come only from the application
+        // base directory and system32.
+        var library = LoadLibraryEx(module, IntPtr.Zero, 0x00001000 | 0x00000100); if (library == IntPtr.Zero) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        var address = GetProcAddress(library, "DllGetActivationFactory"); if (address == IntPtr.Zero) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        factory = (GetFactory)Marshal.GetDelegateForFunctionPointer(address, typeof(GetFactory));
+    }
+    /// <summary>
+    /// The HSTRING is freed in every case, including when activation fails.
+    /// </summary>
+    public static T Create<T>(string type)
+    { var name = "Microsoft.Management.Deployment." + type; IntPtr handle; Marshal.ThrowExceptionForHR(WindowsCreateString(name, name.Length, out handle)); try { IActivationFactory activation; Marshal.ThrowExceptionForHR(factory(handle, out activation)); return (T)activation.ActivateInstance(); } finally { WindowsDeleteString(handle); } }
+}
+namespace Bravidor.UpdateManager.Security
+{
+    public static class DeviceSecurity
+    {
+        public static string InstallRoot { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Example Vendor", "Software Update Manager"); } }
+        public static string DataRoot { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bravidor.SoftwareUpdateManager"); } }
+        public static bool IsSystem { get { return System.Security.Principal.WindowsIdentity.GetCurrent().IsSystem; } }
+        public static bool IsAdministrator { get { return new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent()).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator); } }
+        /// <summary>
+        /// Trusted owners and writers are SYSTEM, built-in Administrators and one fixed service
+        /// SID.
+        /// </summary>
+        private static bool Trusted(string sid) { return sid == "S-1-5-18" || sid == "S-1-5-32-544" || sid == "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464"; }
+        public static void ValidateDescriptor(System.Security.AccessControl.FileSystemSecurity security, bool parentAnchor=false)
+        {
+            var owner = (System.Security.Principal.SecurityIdentifier)security.GetOwner(typeof(System.Security.Principal.SecurityIdentifier));
+            if (!Trusted(owner.Value)) throw new InvalidOperationException("Device path has an untrusted owner.");
+            var writeMask = System.Security.AccessControl.FileSystemRights.WriteData | System.Security.AccessControl.FileSystemRights.AppendData | System.Security.AccessControl.FileSystemRights.WriteExtendedAttributes | System.Security.AccessControl.FileSystemRights.DeleteSubdirectoriesAndFiles | System.Security.AccessControl.FileSystemRights.WriteAttributes | System.Security.AccessControl.FileSystemRights.Delete | System.Security.AccessControl.FileSystemRights.ChangePermissions | System.Security.AccessControl.FileSystemRights.TakeOwnership;
+            // For a parent anchor only delete, permission and ownership rights count as write
+            // access, so a shared parent where users may create or write entries still passes
+            // while one where they could remove or take over the data folder does not.
+            if (parentAnchor) writeMask = System.Security.AccessControl.FileSystemRights.DeleteSubdirectoriesAndFiles | System.Security.AccessControl.FileSystemRights.Delete | System.Security.AccessControl.FileSystemRights.ChangePermissions | System.Security.AccessControl.FileSystemRights.TakeOwnership;
+            // GENERIC_WRITE | GENERIC_ALL
+            var genericWriteMask = (System.Security.AccessControl.FileSystemRights)(0x40000000 | 0x10000000);
+            var rules = security.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier));
+            if (rules.Count == 0) throw new InvalidOperationException("Device path has no protective access rules.");
+            foreach (System.Security.AccessControl.FileSystemAccessRule rule in rules)
+            {
+                // Deny rules and inherit-only rules are skipped, because only allow entries that
+                // apply to this object itself can grant write access to it.
+                if (rule.AccessControlType != System.Security.AccessControl.AccessControlType.Allow || (rule.PropagationFlags & System.Security.AccessControl.PropagationFlags.InheritOnly) != 0) continue;
+                // The generic write and all bits are tested separately because a rule can carry
+                // them unmapped instead of the specific rights in writeMask.
+                if (((rule.FileSystemRights & writeMask) != 0 || (rule.FileSystemRights & genericWriteMask) != 0) && !Trusted(rule.IdentityReference.Value)) throw new InvalidOperationException("A standard user could modify a device path. Reinstall for all users; no permissions were changed.");
+            }
+        }
+        public static void ValidatePath(string path, bool directory, bool parentAnchor=false)
+        {
+            // A reparse point is rejected before its ACL is read, so the check never follows a
+            // link to another location.
+            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new InvalidOperationException("Device paths cannot be reparse points.");
+            System.Security.AccessControl.FileSystemSecurity security = directory ? (System.Security.AccessControl.FileSystemSecurity)new DirectoryInfo(path).GetAccessControl() : new FileInfo(path).GetAccessControl();
+            ValidateDescriptor(security, parentAnchor);
+        }
+        public static void ValidateInstall(string executable)
+        {
+            if (!string.Equals(Path.GetFullPath(executable), Path.Combine(InstallRoot, "Bravidor.UpdateManager.exe"), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Before-sign-in updates require the signed all-users installation in Program Files.");
+            var current = InstallRoot; var stop = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            // Walks upward from InstallRoot and checks each directory, stopping after the Program
+            // Files folder itself is checked; if Program Files is never reached, current becomes
+            // null and the next line rejects the path.
+            do { ValidatePath(current, true); if (string.Equals(current, stop, StringComparison.OrdinalIgnoreCase)) break; current = Path.GetDirectoryName(current); } while (!string.IsNullOrEmpty(current));
+            if (string.IsNullOrEmpty(current)) throw new InvalidOperationException("Invalid protected installation path.");
+            ValidatePath(executable, false); VerifySignature(executable, "Example Publisher Inc.");
+        }
+        public static void EnsureDataRoot()
+        {
+            if (!IsAdministrator && !IsSystem) throw new InvalidOperationException("Windows administrator approval is required for device configuration.");
+            ValidatePath(Path.GetDirectoryName(DataRoot), true, true);
+            if (!Directory.Exists(DataRoot))
+            {
+                // Protected DACL owned by Administrators with full control only for SYSTEM and
+                // Administrators, inherited by files and folders, so the folder is never created
+                // with permissions inherited from its parent.
+                var security = new System.Security.AccessControl.RawSecurityDescriptor("O:BAG:BAD:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)");
+                var binary = new byte[security.BinaryLength]; security.GetBinaryForm(binary, 0);
+                var pinned = GCHandle.Alloc(binary, GCHandleType.Pinned);
+                try
+                {
+                    var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = pinned.AddrOfPinnedObject() };
+                    // Error 183 means the folder already exists, for example when another process
+                    // created it after the check above; that case continues, and ValidateData then
+                    // checks whatever is there.
+                    if (!CreateDirectory(DataRoot, ref attributes) && Marshal.GetLastWin32Error() != 183) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                }
+                finally { pinned.Free(); }
+            }
+            // Runs even right after creation, so a folder that already existed or was created by
+            // another process still has its owner and permissions checked.
+            ValidateData();
+        }
+        [DllImport("kernel32.dll", EntryPoint = "CreateDirectoryW", CharSet = CharSet.Unicode, SetLastError = true)] private static extern bool CreateDirectory(string path, ref SecurityAttributes attributes);
+        private struct SecurityAttributes { public int Length; public IntPtr Descriptor; public int Inherit; }
+        public static void ValidateData()
+        {
+            ValidatePath(Path.GetDirectoryName(DataRoot), true, true); ValidatePath(DataRoot, true);
+            var pending = new Stack<string>(); pending.Push(DataRoot);
+            // Depth-first walk using an explicit stack; every subfolder and file is checked, and
+            // one bad entry anywhere fails the whole check.
+            while (pending.Count > 0) { var current = pending.Pop(); foreach (var directory in Directory.GetDirectories(current)) { ValidatePath(directory, true); pending.Push(directory); } foreach (var file in Directory.GetFiles(current)) ValidatePath(file, false); }
+        }
+        public static void VerifyHash(string path, string expected) { ValidatePath(path, false); using (var sha = System.Security.Cryptography.SHA256.Create()) using (var stream = File.OpenRead(path)) if (!string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty), expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Device runtime hash mismatch: " + Path.GetFileName(path)); }
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] private struct TrustFile { public uint Size; [MarshalAs(UnmanagedType.LPWStr)] public string File; public IntPtr Handle; public IntPtr Subject; }
+        private struct TrustData { public uint Size; public IntPtr Policy; public IntPtr Sip; public uint UiChoice; public uint Revocation; public uint UnionChoice; public IntPtr File; public uint StateAction; public IntPtr State; public IntPtr Url; public uint Flags; public uint UiContext; }
+        [DllImport("wintrust.dll", ExactSpelling = true)] private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
+        public static void VerifySignature(string file, string publisher)
+        {
+            var fileData = new TrustFile { Size = (uint)Marshal.SizeOf(typeof(TrustFile)), File = file }; var filePtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(TrustFile)));
+            var data = new TrustData { Size = (uint)Marshal.SizeOf(typeof(TrustData)), UiChoice = 2, UnionChoice = 1, File = filePtr };
+            var guid = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            try
+            {
+                Marshal.StructureToPtr(fileData, filePtr, false);
+                // A window handle of -1 gives no parent window and UiChoice 2 asks for no UI; any
+                // nonzero result rejects the file.
+                if (WinVerifyTrust(new IntPtr(-1), ref guid, ref data) != 0) throw new InvalidOperationException("Device executable signature is not trusted.");
+                using (var certificate = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file))
+                using (var modern = new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate))
+                    if (modern.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false) != publisher) throw new InvalidOperationException("Unexpected device executable publisher.");
+            }
+            finally { Marshal.DestroyStructure(filePtr, typeof(TrustFile)); Marshal.FreeHGlobal(filePtr); }
+        }
+    }
+}
