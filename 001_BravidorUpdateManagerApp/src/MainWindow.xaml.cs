@@ -349,9 +349,9 @@ public partial class MainWindow : Window
         PackagesGrid.CommitEdit();
         PackagesGrid.CommitEdit();
         PersistOptions();
-        // With failedOnly, only rows still checked whose last result was Failed or MetadataFailed
-        // are retried; unchecked failed rows stay skipped.
-        var selected = rows.Where(r => r.Selected && (!failedOnly || r.State is UpdateStatus.Failed or UpdateStatus.MetadataFailed)).ToList();
+        // With failedOnly, only rows still checked whose last result was Failed are retried;
+        // unchecked failed rows stay skipped.
+        var selected = rows.Where(r => r.Selected && (!failedOnly || r.State is UpdateStatus.Failed)).ToList();
         if (selected.Count == 0) { StatusText.Text = "Check at least one eligible app first."; return; }
         // Installation is refused unless agreement acceptance is saved. PersistOptions above has
         // just written the checkbox into settings, so this reflects the current UI.
@@ -524,7 +524,7 @@ public partial class MainWindow : Window
             WindowsServices.ValidateSchedule(draft.ScheduleTime);
             await new ScheduleCoordinator(storage).SaveAsync(draft,
                 () => WindowsServices.SaveScheduleAsync(draft.ScheduleTime),
-                automaticEnabled: AutomaticUpdatesOption.IsChecked == true);
+                automaticUpdatePermission: AutomaticUpdatesOption.IsChecked == true);
             // Settings are reloaded from storage after the coordinator writes them, rather than
             // trusting the draft.
             settings = storage.Settings();

@@ -20,7 +20,7 @@ public sealed class WindowsDeviceBackend : IDeviceBackend
         if (hashes.Count != names.Length || names.Any(n=>!hashes.ContainsKey(n))) throw new InvalidDataException("Unexpected device runtime manifest.");
         foreach (string n in names) DeviceSecurity.VerifyHash(Path.Combine(RuntimeRoot,n),hashes[n]);
         // names[0] is the host executable.
-        DeviceSecurity.VerifySignature(Path.Combine(RuntimeRoot,names[0]),"Example Publisher LLC");
+        DeviceSecurity.VerifySignature(Path.Combine(RuntimeRoot,names[0]),"Example Publisher Inc.");
     }
     /// <summary>
     /// Validation is repeated on every call, so the files are checked again just before the host

@@ -168,10 +168,10 @@ public static class WindowsDeviceServices
         DeviceSecurity.ValidateData();
         var storage = new Storage(DeviceSecurity.DataRoot);
         var report = await new DeviceUpdateEngine(new WindowsDeviceBackend(), storage).RunAsync();
-        // The worst status wins: 3 means any failure, 2 an interruption, 1 blocked or needs
-        // elevation, and 0 means everything else finished. For example, one Failed and one Blocked
-        // result gives 3.
-        return report.Results.Any(p => p.Status == UpdateStatus.Failed) ? 3 : report.Results.Any(p => p.Status == UpdateStatus.Interrupted) ? 2 : report.Results.Any(p => p is { Status: UpdateStatus.NeedsElevation or UpdateStatus.Blocked }) ? 1 : 0;
+        // The worst status wins: 3 means any failure, 2 an outcome that holds the queue for review,
+        // 1 skipped or needs admin, and 0 means everything else finished. For example, one Failed
+        // and one Skipped result gives 3.
+        return report.Results.Any(p => p.Status == UpdateStatus.Failed) ? 3 : report.Results.Any(p => p.Status == UpdateStatus.NeedsReview) ? 2 : report.Results.Any(p => p is { Status: UpdateStatus.NeedsAdmin or UpdateStatus.Skipped }) ? 1 : 0;
     }
 
     private sealed class TaskRegistration : IDeviceTaskRegistration
