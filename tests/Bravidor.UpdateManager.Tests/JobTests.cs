@@ -8,8 +8,8 @@ public sealed class JobTests : StorageTest
 {
     static readonly RunOptions Selected = new(true, true, false);
     static DevicePolicy DevicePolicy(bool enabled = true, params string[] excluded) => new(1, enabled, true, true, [.. excluded], "S-1-5-21-1000", DateTimeOffset.Now, true);
-    static DeviceCandidate Candidate(string id, string scope = "machine", string catalog = DeviceUpdates.CatalogId, string channel = "") =>
-        new(new(id, id, "1.0", "2.0"), scope, catalog, DeviceUpdates.CatalogArgument, DeviceUpdates.CatalogType, true, channel);
+    static DeviceCandidate Candidate(string id) =>
+        new(new(id, id, "1.0", "2.0"), "machine", DeviceUpdates.CatalogId, DeviceUpdates.CatalogArgument, DeviceUpdates.CatalogType, true);
 
     [Fact]
     public async Task CheckForUpdatesListsThePackagesThatAreNotPinned()
