@@ -27,9 +27,13 @@ public static class Program
             if (install)
             {
                 // All install checks run before the WinGet library is loaded, so a run that fails
-                // them never starts an install.
+                // them never starts an install. The host's own folder, from which the library is
+                // loaded, must be the protected DeviceRuntime folder beside the installed App.
                 if (!DeviceSecurity.IsSystem) throw new InvalidOperationException("Device installation runs only as SYSTEM through the reviewed startup task.");
+                var runtime = Path.GetDirectoryName(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory));
+                if (!string.Equals(runtime, Path.Combine(DeviceSecurity.InstallRoot, "DeviceRuntime"), StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Before-sign-in updates require the signed all-users installation in Program Files.");
                 DeviceSecurity.ValidateInstall(Path.Combine(DeviceSecurity.InstallRoot, "Bravidor.UpdateManager.exe"));
+                DeviceSecurity.ValidatePath(runtime, true); DeviceSecurity.ValidatePath(Path.Combine(runtime, "Microsoft.Management.Deployment.dll"), false);
                 DeviceSecurity.ValidateData();
                 // The upgrade passes --accept-agreements explicitly, and the same flag also
                 // accepts the source agreements in Scan.
@@ -113,7 +117,7 @@ public static class Program
             var installed = package.InstalledVersion;
             // Skips packages that are not installed for the whole machine, have no update, or have
             // an empty or "Unknown" installed version, since such versions cannot be compared.
-            if (installed == null || installed.GetMetadata(PackageVersionMetadataField.InstalledScope) != "System" || !package.IsUpdateAvailable || string.IsNullOrWhiteSpace(installed.Version) || installed.Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase)) continue;
+            if (installed == null || installed.GetMetadata(PackageVersionMetadataField.InstalledScope) != "Machine" || !package.IsUpdateAvailable || string.IsNullOrWhiteSpace(installed.Version) || installed.Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase)) continue;
             var target = package.DefaultInstallVersion;
             // Only strictly newer default versions on the empty (default) channel are kept.
             if (target == null || target.CompareToVersion(installed.Version) != CompareResult.Greater || target.Channel != string.Empty) continue;
