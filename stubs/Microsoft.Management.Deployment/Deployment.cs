@@ -1,6 +1,6 @@
 // Compile stand-in for WinGet's COM API (Microsoft.Management.Deployment) and the one
 // Windows.Foundation type that the DeviceHost uses. It holds only the types and members that
-// 002_BravidorUpdateManagerSecurity/src/Program.cs calls, with no behaviour: on Windows the host
+// src/Bravidor.UpdateManager.Security/Program.cs calls, with no behaviour: on Windows the host
 // activates the real API through WinRT (Native); here it only lets the host build.
 using System;
 using System.Collections.Generic;
