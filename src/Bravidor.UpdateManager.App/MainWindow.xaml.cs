@@ -472,12 +472,11 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("Approve automatic updates for all eligible apps or choose a different policy.");
         // Selected-app schedules take the checked rows when a list is loaded; otherwise they keep
         // the previously saved IDs, so saving without scanning does not empty the schedule.
-        var selectedIds = selected
+        var ids = selected
             ? rows.Count > 0
                 ? rows.Where(r => r.Selected).Select(r => r.Package.Id).ToList()
                 : (settings.ScheduledIds ?? [])
             : [];
-        var ids = selectedIds;
         if (selected && ids.Count == 0)
             throw new InvalidOperationException("Review the app selection and check at least one app.");
         // Builds from current settings so unrelated fields are kept; scan-only writes an empty ID
@@ -556,8 +555,7 @@ public partial class MainWindow : Window
         await Guard(async () =>
         {
             if (demo) return;
-            var next = await new ScheduleCoordinator(storage).RemoveAsync(WindowsServices.RemoveScheduleAsync);
-            settings = next;
+            settings = await new ScheduleCoordinator(storage).RemoveAsync(WindowsServices.RemoveScheduleAsync);
             ApplyAutomationSettings();
             SetAutomationStep(1);
             StatusText.Text = "Windows schedule removed.";
