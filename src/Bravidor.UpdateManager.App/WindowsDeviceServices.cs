@@ -92,8 +92,7 @@ public static class WindowsDeviceServices
             if ((int)task.Definition.Principal.LogonType != 5 || (int)task.Definition.Principal.RunLevel != 1) throw new InvalidOperationException("Existing task does not have the reviewed SYSTEM service-account principal.");
             // The value 7 passed here selects owner, group and DACL, which ValidateTaskSecurity
             // needs to check all three.
-            string descriptor = (string)task.GetSecurityDescriptor(7);
-            ValidateTaskSecurity(descriptor);
+            ValidateTaskSecurity((string)task.GetSecurityDescriptor(7));
             return result.Output;
         }
         catch (COMException exception) when (exception.HResult == unchecked((int)0x80070002)) { return null; }
@@ -110,9 +109,9 @@ public static class WindowsDeviceServices
         var seen = new HashSet<string>();
         foreach (GenericAce raw in acl)
         {
-            // 2032127 is the full-access mask matching FA in TaskSecurity. Non-inherited allow
+            // FullControl is the full-access mask matching FA in TaskSecurity. Non-inherited allow
             // entries for the two trusted SIDs are the only ones accepted.
-            if (raw is not CommonAce ace || ace.AceQualifier != AceQualifier.AccessAllowed || ace.AceFlags != AceFlags.None || ace.AccessMask != 2032127 || !trusted(ace.SecurityIdentifier.Value)) throw new InvalidOperationException("A different principal can alter the device task.");
+            if (raw is not CommonAce ace || ace.AceQualifier != AceQualifier.AccessAllowed || ace.AceFlags != AceFlags.None || ace.AccessMask != (int)FileSystemRights.FullControl || !trusted(ace.SecurityIdentifier.Value)) throw new InvalidOperationException("A different principal can alter the device task.");
             seen.Add(ace.SecurityIdentifier.Value);
         }
         // Two entries for the same SID would pass the loop, so the distinct count makes sure both
