@@ -26,10 +26,10 @@ public sealed class WindowsDeviceBackend : IDeviceBackend
     /// Validation is repeated on every call, so the files are checked again just before the host
     /// runs. Mutating calls get 30 minutes, scans 2 minutes.
     /// </summary>
-    static async Task<ProcessResult> Invoke(string action,bool consent,bool mut,CancellationToken token,string? input=null)
+    static async Task<ProcessResult> Invoke(string action,bool consent,bool mutating,CancellationToken token,string? input=null)
     {
         ValidateRuntime(); string host=Path.Combine(RuntimeRoot,"Bravidor.UpdateManager.DeviceHost.exe");
-        return await WinGetRunner.RunProcessAsync(host,consent?[action,"--accept-agreements"]:[action],mut?TimeSpan.FromMinutes(30):TimeSpan.FromMinutes(2),mut,token,input);
+        return await WinGetRunner.RunProcessAsync(host,consent?[action,"--accept-agreements"]:[action],mutating?TimeSpan.FromMinutes(30):TimeSpan.FromMinutes(2),mutating,token,input);
     }
     /// <summary>
     /// A leading byte-order mark is stripped before parsing, and every candidate is validated

@@ -32,10 +32,10 @@ public static partial class WinGet {
     // The whole text must equal the no-pins message exactly; any other wording falls through to
     // header parsing and throws if no table is found.
     var lines=AnsiPattern().Replace(output,"").Replace("\r","").Split('\n'); if(string.Join("\n",lines).Trim()=="There are no pins configured.") return new(StringComparer.OrdinalIgnoreCase);
-    int h=Array.FindIndex(lines,l=>Regex.IsMatch(l,@"^Name\s+Id\s+Version\s+Source\s+")); if(h<0||h+1>=lines.Length||!Regex.IsMatch(lines[h+1],@"^-{10,}\s*$")) throw new InvalidDataException("WinGet pins could not be read safely. No packages will be updated."); var s=Regex.Matches(lines[h],@"\S+").Select(m=>m.Index).ToArray(); var set=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    int header=Array.FindIndex(lines,l=>Regex.IsMatch(l,@"^Name\s+Id\s+Version\s+Source\s+")); if(header<0||header+1>=lines.Length||!Regex.IsMatch(lines[header+1],@"^-{10,}\s*$")) throw new InvalidDataException("WinGet pins could not be read safely. No packages will be updated."); var starts=Regex.Matches(lines[header],@"\S+").Select(m=>m.Index).ToArray(); var set=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     // Only the Id and Source columns are read; any pin that is not a plain winget Id aborts the
     // whole read rather than being skipped.
-    foreach(var row in lines.Skip(h+2).Where(r=>!string.IsNullOrWhiteSpace(r))){ if(row.Length<=s[4])throw new InvalidDataException("Incomplete pin row. No packages will be updated."); var id=row[s[1]..s[2]].Trim();var src=row[s[3]..s[4]].Trim(); if(!IdPattern().IsMatch(id)||id.Contains("...")||src!="winget")throw new InvalidDataException("An installed-package pin or ambiguous pin needs manual review. This preview will not update packages while that pin cannot be mapped safely.");set.Add(id); }
+    foreach(var row in lines.Skip(header+2).Where(r=>!string.IsNullOrWhiteSpace(r))){ if(row.Length<=starts[4])throw new InvalidDataException("Incomplete pin row. No packages will be updated."); var id=row[starts[1]..starts[2]].Trim();var src=row[starts[3]..starts[4]].Trim(); if(!IdPattern().IsMatch(id)||id.Contains("...")||src!="winget")throw new InvalidDataException("An installed-package pin or ambiguous pin needs manual review. This preview will not update packages while that pin cannot be mapped safely.");set.Add(id); }
     return set;
   }
   /// <summary>
