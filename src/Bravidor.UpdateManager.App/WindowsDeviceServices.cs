@@ -15,7 +15,7 @@ public static class WindowsDeviceServices
     // Protected S-1-5-18/S-1-5-32-544 FullControl ACL.
     public const string TaskSecurity = "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)";
 
-    private static string Scheduler => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "schtasks.exe");
+    internal static string Scheduler => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "schtasks.exe");
 
     public static void ValidateEntry(string[] args, bool isSystem)
     {

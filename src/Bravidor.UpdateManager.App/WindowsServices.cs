@@ -63,7 +63,7 @@ public static class WindowsServices
 
     private static async Task<ProcessResult> Scheduler(bool mutating, params string[] args)
     {
-        var result = await WinGetRunner.RunProcessAsync(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "schtasks.exe"), args, TimeSpan.FromSeconds(30), mutating);
+        var result = await WinGetRunner.RunProcessAsync(WindowsDeviceServices.Scheduler, args, TimeSpan.FromSeconds(30), mutating);
         if (result.TimedOut) throw new InvalidOperationException("Windows Task Scheduler did not answer in time. Check the task before retrying.");
         return result;
     }
